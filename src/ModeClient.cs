@@ -34,7 +34,7 @@ public sealed class ModeClient : IAsyncDisposable
 
     // Consent, privacy and readiness.
     private readonly Dictionary<string, ConsentState> consent = new()
-    { ["analytics_storage"] = ConsentState.Granted, ["ad_storage"] = ConsentState.Granted };
+    { ["analytics_storage"] = ConsentState.Granted, ["ad_storage"] = ConsentState.Granted, ["ad_user_data"] = ConsentState.Granted, ["ad_personalization"] = ConsentState.Granted };
     private bool pending, optedOut;
 
     // Events held back until consent and remote config settle.
@@ -68,6 +68,43 @@ public sealed class ModeClient : IAsyncDisposable
 
     /// The initialized client, if one was created.
     public static ModeClient? Current { get; internal set; }
+
+    internal ModeClient(string appId, string key, ModeOptions options, DesktopPlatform platform)
+        : this(appId, key, options, platform, SystemClock.Instance) { }
+
+    internal ModeClient(string appId, string key, ModeOptions options, DesktopPlatform platform, IClock clock)
+    {
+        o = options;
+        this.appId = appId;
+        this.key = key;
+        this.platform = platform;
+        this.clock = clock;
+        eventsRoute = Contract.Text("routes", "events");
+        identityRoute = Contract.Text("routes", "identity");
+        var entry = System.Reflection.Assembly.GetEntryAssembly()?.GetName();
+        AppName = o.AppName ?? entry?.Name ?? "";
+        AppVersion = o.AppVersion ?? entry?.Version?.ToString(3) ?? "";
+        AppBuild = o.AppBuild ?? entry?.Version?.Revision.ToString() ?? "";
+        UserAgent = Text.UserAgent(Safe(() => platform.OsVersion, null), Environment.Is64BitOperatingSystem, AppName, AppVersion);
+        sessionIdle = o.SessionIdle ?? TimeSpan.FromMilliseconds(Contract.Number("session", "idle_ms"));
+        sessionMax = o.SessionMax ?? TimeSpan.FromMilliseconds(Contract.Number("session", "max_ms"));
+        store = new AppStore(o.StorageDirectory ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mode", appId), o.Persistence, clock);
+        core = new MetricsClient(o.Host, key, o.Transport, UserAgent, o.FlushAt ?? Contract.Number("app", "delivery", "flush_at"),
+            o.FlushInterval ?? TimeSpan.FromMilliseconds(Contract.Number("app", "delivery", "flush_interval_ms")),
+            o.MaxQueue ?? Contract.Number("app", "delivery", "max_queue"), QueueChanged);
+        Loaded = Contract.ValidId(appId) && Contract.ValidId(key) && Uri.TryCreate(o.Host, UriKind.Absolute, out var host) && (host.Scheme == "http" || host.Scheme == "https");
+        if (!Loaded) { Log("Mode Metrics did not start: check the app id, the key and the Host URL", true); return; }
+
+        // An explicit "in" outranks OptOutByDefault; "out" always stands.
+        var opt = store.Read("opt.json");
+        if (opt == "out" || (opt != "in" && o.OptOutByDefault)) GoOut();
+        if (o.Consent != ConsentState.Granted) SetConsent(o.Consent);
+        LoadState();
+        RestoreQueue();
+        LoadConfig();
+        LoadFlags();
+        ReloadFlags();
+    }
 
     private void Log(string message, bool warning = false)
     {
@@ -290,7 +327,7 @@ public sealed class ModeClient : IAsyncDisposable
         if (cfg["redaction"]?["url_params"] is JsonObject fromConfig)
             foreach (var kv in fromConfig)
                 if (kv.Value is JsonValue v && v.TryGetValue(out string? s)) rules[kv.Key.ToLowerInvariant()] = s;
-        foreach (var kv in o.Redaction?.UrlParams ?? new()) rules[kv.Key.ToLowerInvariant()] = kv.Value;
+        foreach (var kv in o.Redaction?.UrlParams ?? new Dictionary<string, string>()) rules[kv.Key.ToLowerInvariant()] = kv.Value;
         return rules;
     }
 
@@ -299,7 +336,7 @@ public sealed class ModeClient : IAsyncDisposable
         var list = new List<string>();
         if (cfg["redaction"]?["property_denylist"] is JsonArray remote)
             list.AddRange(remote.Select(x => x is JsonValue v && v.TryGetValue(out string? s) ? s : null).OfType<string>());
-        list.AddRange(o.Redaction?.PropertyDenylist ?? new());
+        list.AddRange(o.Redaction?.PropertyDenylist ?? new List<string>());
         return list;
     }
 
@@ -568,8 +605,8 @@ public sealed class ModeClient : IAsyncDisposable
         SetConsent(Names.ConsentKeys.ToDictionary(k => k, _ => state));
     }
 
-    /// Consent sets `analytics_storage` and `ad_storage`; anything else is
-    /// ignored so only those two ever exist in the model or on the wire.
+    /// Consent sets the four Names.ConsentKeys; anything else is
+    /// ignored so only those four ever exist in the model or on the wire.
     public void SetConsent(IDictionary<string, ConsentState> signals)
     {
         Guard(() =>

@@ -214,7 +214,7 @@ internal sealed partial class AppUrl
         result.Base = result.Scheme + ":" + path;
         return result;
     }
-    internal List<(string, string, string)> Pairs()
+    internal List<(string Name, string Value, string Pair)> Pairs()
     {
         var pairs = new List<(string, string, string)>();
         if (Query.Length == 0) return pairs;
@@ -238,4 +238,49 @@ internal sealed partial class AppUrl
         // An empty list drops the '?' entirely rather than leaving a trailing one.
         return (kept.Count == 0 ? Base : Base + "?" + string.Join("&", kept)) + Fragment;
     }
+}
+
+/// <summary>What the client asks of the machine it runs on.</summary>
+internal class DesktopPlatform
+{
+    internal string[] Args { get; init; } = Environment.GetCommandLineArgs().Skip(1).ToArray();
+    internal string OsVersion => Environment.OSVersion.Version.ToString();
+    internal DateTimeOffset? ProcessStart => new DateTimeOffset(System.Diagnostics.Process.GetCurrentProcess().StartTime);
+
+    /// <summary>Manufacturer and model are read only where Windows tells them.</summary>
+    internal JsonObject Device(string build, string appId)
+    {
+        var device = new JsonObject
+        {
+            ["os"] = OperatingSystem.IsWindows() ? "Windows" : RuntimeInformation.OSDescription,
+            ["os_version"] = OsVersion,
+            ["arch"] = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
+            ["online"] = NetworkInterface.GetIsNetworkAvailable(),
+            ["app_id"] = appId,
+            ["app_build"] = build,
+        };
+        if (OperatingSystem.IsWindows())
+        {
+            using var bios = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+            if (bios?.GetValue("SystemManufacturer") is string maker) device["manufacturer"] = maker.Trim();
+            if (bios?.GetValue("SystemProductName") is string model) device["model"] = model.Trim();
+        }
+        return device;
+    }
+
+    internal string Locale() => System.Globalization.CultureInfo.CurrentUICulture.Name;
+    internal string TimeZone() => TimeZoneInfo.Local.Id;
+
+    /// <summary>Screen, then active window, width and height in pixels.</summary>
+    internal (int, int, int, int) Sizes()
+    {
+        var window = GetForegroundWindow();
+        var rect = window != IntPtr.Zero && GetWindowRect(window, out var r) ? r : default;
+        return (GetSystemMetrics(0), GetSystemMetrics(1), rect.Right - rect.Left, rect.Bottom - rect.Top);
+    }
+
+    private struct Rect { public int Left, Top, Right, Bottom; }
+    [DllImport("user32.dll")] private static extern int GetSystemMetrics(int index);
+    [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
+    [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr window, out Rect rect);
 }
