@@ -16,7 +16,7 @@ public sealed class ModeMetrics : ModeMetricsFacade
         var client = Desktop.Create(appId, key, options ?? new ModeOptions(), new DesktopPlatform());
         if (client == null || client == existing) return client;
 #if WINDOWS
-        if (System.Windows.Application.Current is { } app) { WpfHooks.Attach(client, app); client.Start(true); return client; }
+        if (System.Windows.Application.Current is { } app) { client.Start(true); WpfHooks.Attach(client, app); return client; }
 #endif
         client.Start(false);
         return client;

@@ -241,7 +241,7 @@ internal sealed partial class AppUrl
 }
 
 /// <summary>What the client asks of the machine it runs on.</summary>
-internal class DesktopPlatform
+internal sealed class DesktopPlatform
 {
     internal string[] Args { get; init; } = Environment.GetCommandLineArgs().Skip(1).ToArray();
     internal string OsVersion => Environment.OSVersion.Version.ToString();
