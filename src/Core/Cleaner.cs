@@ -30,7 +30,7 @@ internal static class Cleaner
             var c = text[i];
             if (char.IsHighSurrogate(c))
             {
-                if (i + 1 < text.Length && char.IsLowSurrogate(text[i + 1])) { sb.Append(c).Append(text[++i]); }
+                if (i + 1 < text.Length && char.IsLowSurrogate(text[i + 1])) sb.Append(c).Append(text[++i]);
                 continue;
             }
             if (char.IsLowSurrogate(c)) continue;
