@@ -308,7 +308,12 @@ public class ClientTests
             o.Redaction.PropertyDenylist.Add("email");
             o.Redaction.UrlParams["token"] = "mask";
             o.Redaction.UrlParams["code"] = "drop";
-            o.BeforeSend = e => (string?)e["event"] == "secret" ? null : e.Also(x => x["properties"]!["checked"] = true);
+            o.BeforeSend = e =>
+            {
+                if ((string?)e["event"] == "secret") return null;
+                e["properties"]!["checked"] = true;
+                return e;
+            };
         });
         h.Client.Capture("signed_up", new { email = "a@b.c", plan = "pro" });
         h.Client.Capture("secret");
@@ -406,9 +411,4 @@ public class ClientTests
         h.Client.FlushAsync().Wait();
         Assert.Equal(2, h.Server.Sent().Count);
     }
-}
-
-internal static class Extensions
-{
-    internal static T Also<T>(this T value, Action<T> action) { action(value); return value; }
 }
