@@ -1653,6 +1653,10 @@ public sealed class ModeClient : IAsyncDisposable
             {
                 // A frozen queue means Quit or shutdown already ran.
                 if (queueFrozen) return;
+                // As in Quit, held dispatcher errors and waiting events are released before
+                // quitting is set.
+                foreach (var e in dispatcherHeld.Keys.ToList()) ReleaseDispatcher(e, false);
+                ReleaseWaiting();
                 quitting = true;
                 backgroundTimer?.Dispose();
                 openFallback?.Dispose();

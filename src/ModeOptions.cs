@@ -165,7 +165,7 @@ internal static partial class Text
         // Whitespace, '/', '(', ')' and ';' would break the product token syntax, so they are
         // dropped; empty results fall back to "App" and "0".
         var safeApp = new string((app ?? "").Where(c => !char.IsWhiteSpace(c) && c != '/' && c != '(' && c != ')' && c != ';').ToArray());
-        var safeVersion = new string((appVersion ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
+        var safeVersion = new string((appVersion ?? "").Where(c => !char.IsWhiteSpace(c) && c != '/' && c != '(' && c != ')' && c != ';').ToArray());
         if (safeApp.Length == 0) safeApp = "App";
         if (safeVersion.Length == 0) safeVersion = "0";
         return "Mozilla/5.0 (" + arch + ") " + safeApp + "/" + safeVersion + " mode-windows/0.1.0";

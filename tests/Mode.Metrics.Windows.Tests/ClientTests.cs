@@ -410,5 +410,14 @@ public class ClientTests
         h.Client.Capture("after");
         h.Client.FlushAsync().Wait();
         Assert.Equal(2, h.Server.Sent().Count);
+
+        // Events still waiting for config are delivered by shutdown, not lost.
+        File.Delete(Path.Combine(h.Dir, "config.json"));
+        h.Server.Hold = new TaskCompletionSource();
+        h.Restart(o => o.Autocapture = false);
+        h.Client.Capture("waiting");
+        await h.Client.ShutdownAsync();
+        Assert.Equal("waiting", h.Server.Names().Last());
+        h.Server.Hold.SetResult();
     }
 }
