@@ -164,8 +164,9 @@ internal static partial class Text
         var arch = "Windows NT " + version + (is64 ? "; Win64; x64" : "");
         // Whitespace, '/', '(', ')' and ';' would break the product token syntax, so they are
         // dropped; empty results fall back to "App" and "0".
-        var safeApp = new string((app ?? "").Where(c => !char.IsWhiteSpace(c) && c != '/' && c != '(' && c != ')' && c != ';').ToArray());
-        var safeVersion = new string((appVersion ?? "").Where(c => !char.IsWhiteSpace(c) && c != '/' && c != '(' && c != ')' && c != ';').ToArray());
+        static bool Token(char c) => !char.IsWhiteSpace(c) && c != '/' && c != '(' && c != ')' && c != ';';
+        var safeApp = new string((app ?? "").Where(Token).ToArray());
+        var safeVersion = new string((appVersion ?? "").Where(Token).ToArray());
         if (safeApp.Length == 0) safeApp = "App";
         if (safeVersion.Length == 0) safeVersion = "0";
         return "Mozilla/5.0 (" + arch + ") " + safeApp + "/" + safeVersion + " mode-windows/0.1.0";
