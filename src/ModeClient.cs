@@ -962,7 +962,7 @@ public sealed class ModeClient : IAsyncDisposable
                 {
                     // The answer is dropped when the person changed while the request ran, so one
                     // user's flags never land on another.
-                    if (id != (user ?? anon)) return;   // the person changed while we waited
+                    if (id != (user ?? anon)) return;
                     flagsFor = id;
                     flagValues = (answer["flags"]?.DeepClone() as JsonObject) ?? new();
                     flagPayloads = (answer["payloads"]?.DeepClone() as JsonObject) ?? new();
@@ -1050,7 +1050,7 @@ public sealed class ModeClient : IAsyncDisposable
         lock (gate)
         {
             // Once the app has opened, a later link is handled as an ordinary deep link.
-            if (opened) { DeepLink(url); return; }   // cold start has already happened
+            if (opened) { DeepLink(url); return; }
             // A link that fails cleaning keeps any cold link already stored.
             coldUrl = Landing(url) ?? coldUrl;
         }
@@ -1318,7 +1318,7 @@ public sealed class ModeClient : IAsyncDisposable
                 var wasFocused = focused == window;
                 focused = window;
                 // Runs even when the window already had focus, to cancel a pending background.
-                Foreground();   // cancels any pending background
+                Foreground();
                 if (wasFocused) return;
                 if (Autocapture(PlatformName)) Track(Names.WindowFocus, new JsonObject { ["window_id"] = id });
 
@@ -1389,7 +1389,7 @@ public sealed class ModeClient : IAsyncDisposable
     private void ScreenLocked(string name, string? screenClass, JsonObject? extra)
     {
         // Screen names compare exactly, so the same name twice sends one event.
-        if (name == screenName) return; // repeated same screen is a no-op
+        if (name == screenName) return;
         var t = clock.Now;
         var props = extra ?? new JsonObject();
         props[Names.ScreenName] = name;
