@@ -1132,10 +1132,10 @@ public sealed class ModeClient : IAsyncDisposable
         store.Write("app.json", new JsonObject { ["version"] = AppVersion, ["build"] = AppBuild }.ToJsonString());
         if (!Autocapture("lifecycle")) return;
         if (known == null) { Track(Names.AppInstalled, new JsonObject { ["version"] = AppVersion, ["build"] = AppBuild }); return; }
-        var d = known["version"]?.GetValue<string>() ?? "";
-        var e = known["build"]?.GetValue<string>() ?? "";
-        if (d != AppVersion || e != AppBuild)
-            Track(Names.AppUpdated, new JsonObject { ["version"] = AppVersion, ["build"] = AppBuild, ["previous_version"] = d, ["previous_build"] = e });
+        var previousVersion = known["version"]?.GetValue<string>() ?? "";
+        var previousBuild = known["build"]?.GetValue<string>() ?? "";
+        if (previousVersion != AppVersion || previousBuild != AppBuild)
+            Track(Names.AppUpdated, new JsonObject { ["version"] = AppVersion, ["build"] = AppBuild, ["previous_version"] = previousVersion, ["previous_build"] = previousBuild });
     }
 
     private void Open(bool fallback)
@@ -1608,12 +1608,12 @@ public sealed class ModeClient : IAsyncDisposable
 
         var started = previous["started"]?.GetValue<long>() ?? 0;
         var heartbeat = previous["heartbeat"]?.GetValue<long>() ?? 0;
-        var worst = previous["error"] as JsonObject;
+        var error = previous["error"] as JsonObject;
         var p = new JsonObject
         {
-            ["type"] = worst?["type"]?.GetValue<string>() ?? "Crash",
-            ["message"] = worst?["message"]?.GetValue<string>() ?? "The app stopped without quitting",
-            ["stack"] = worst?["stack"]?.GetValue<string>() ?? "",
+            ["type"] = error?["type"]?.GetValue<string>() ?? "Crash",
+            ["message"] = error?["message"]?.GetValue<string>() ?? "The app stopped without quitting",
+            ["stack"] = error?["stack"]?.GetValue<string>() ?? "",
             ["handled"] = false,
             ["fatal"] = true,
             ["mechanism"] = Contract.Strings("app", "exception_mechanisms").Single(x => x == "crash"),

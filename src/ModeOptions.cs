@@ -200,13 +200,13 @@ internal sealed partial class AppUrl
         // before '?'.
         if (path.StartsWith("//", StringComparison.Ordinal))
         {
-            var authority = path[2..];
-            var slash = authority.IndexOf('/');
-            var authority2 = slash < 0 ? authority : authority[..slash];
-            result.Path = slash < 0 ? "" : authority[slash..];
+            var authorityAndPath = path[2..];
+            var slash = authorityAndPath.IndexOf('/');
+            var authority = slash < 0 ? authorityAndPath : authorityAndPath[..slash];
+            result.Path = slash < 0 ? "" : authorityAndPath[slash..];
             // Userinfo before the last '@' is dropped. A bracketed IPv6 host keeps its brackets;
             // otherwise the port after ':' is cut.
-            var hostPart = authority2[(authority2.LastIndexOf('@') + 1)..];
+            var hostPart = authority[(authority.LastIndexOf('@') + 1)..];
             hostPart = hostPart.StartsWith('[') ? hostPart[..(hostPart.IndexOf(']') + 1)] : hostPart.Split(':')[0];
             result.Host = hostPart.ToLowerInvariant();
         }
