@@ -40,7 +40,7 @@ public sealed class ModeClient : IAsyncDisposable
     // Events held back until consent and remote config settle.
     private bool configReady, configLoading;
     private readonly List<(string Route, JsonObject Body)> held = new(), waiting = new();
-    private JsonObject cfg = JsonNode.Parse("{}")!.AsObject();
+    private JsonObject cfg = new();
 
     // Flags.
     private string flagsFor = "";
@@ -1640,7 +1640,7 @@ public sealed class ModeClient : IAsyncDisposable
         {
             lock (gate)
                 if (configReady || !Loaded) return core.FlushAsync(cancellationToken);
-            return ConfigTask.ContinueWith(_ => core.FlushAsync(cancellationToken), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default).Unwrap()!;
+            return ConfigTask.ContinueWith(_ => core.FlushAsync(cancellationToken), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default).Unwrap();
         }
         catch { return Task.CompletedTask; }
     }

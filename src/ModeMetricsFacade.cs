@@ -11,10 +11,10 @@ public abstract class ModeMetricsFacade
     /// </summary>
     public static void Capture(string eventName, object? properties = null) => Client?.Capture(eventName, properties);
     public static void Screen(string name, object? properties = null) => Client?.Screen(name, properties);
-    public static void Identify(string userId, object? @set = null, object? setOnce = null) => Client?.Identify(userId, @set, setOnce);
-    public static void Alias(string @alias, string? original = null) => Client?.Alias(@alias, original);
-    public static void Group(string type, string key, object? @set = null) => Client?.Group(type, key, @set);
-    public static void SetPersonProperties(object? @set, object? setOnce = null) => Client?.SetPersonProperties(@set, setOnce);
+    public static void Identify(string userId, object? set = null, object? setOnce = null) => Client?.Identify(userId, set, setOnce);
+    public static void Alias(string alias, string? original = null) => Client?.Alias(alias, original);
+    public static void Group(string type, string key, object? set = null) => Client?.Group(type, key, set);
+    public static void SetPersonProperties(object? set, object? setOnce = null) => Client?.SetPersonProperties(set, setOnce);
     public static void UnsetPersonProperties(IEnumerable<string> names) => Client?.UnsetPersonProperties(names);
     public static void Register(object properties) => Client?.Register(properties);
     public static void RegisterOnce(object properties) => Client?.RegisterOnce(properties);

@@ -61,7 +61,7 @@ internal static partial class Touches
             var key = k.ToLowerInvariant();
             // Buckets use the lower-cased name, so UTM_Source and utm_source land on one key, and
             // the last value wins through Set.
-            if (key.StartsWith("utm_", System.StringComparison.Ordinal))
+            if (key.StartsWith("utm_", StringComparison.Ordinal))
                 Set(utm, key, v);
             else if (AdClickIds.Contains(key))
                 Set(click, key, v);
@@ -183,6 +183,6 @@ internal static partial class Touches
     /// <summary>
     /// Matches names such as sub, subid, sub_id, sub-id3, aff_sub2 or aff_sub_id, ignoring case.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(aff_)?sub[_-]?(id)?[_-]?\d*$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(aff_)?sub[_-]?(id)?[_-]?\d*$", RegexOptions.IgnoreCase)]
     private static partial Regex SubId();
 }
