@@ -1266,7 +1266,7 @@ public sealed class ModeClient : IAsyncDisposable
                 w.Type = type;
                 w.TypeFullName = typeFullName ?? type;
                 if (!opened) Open(false);
-                if (!Autocapture(PlatformName)) return;
+                if (!Autocapture("windows")) return;
                 var props = new JsonObject { ["window_id"] = id };
                 if (!string.IsNullOrWhiteSpace(title)) props["title"] = Cleaner.Text(Text.Scrub(title, 200));
                 Track(Names.WindowOpened, props);
@@ -1289,7 +1289,7 @@ public sealed class ModeClient : IAsyncDisposable
                     // the delayed check decides.
                     ScheduleBackground();
                 }
-                if (Autocapture(PlatformName)) Track(Names.WindowClosed, new JsonObject { ["window_id"] = id });
+                if (Autocapture("windows")) Track(Names.WindowClosed, new JsonObject { ["window_id"] = id });
             }
         });
     }
@@ -1320,7 +1320,7 @@ public sealed class ModeClient : IAsyncDisposable
                 // Runs even when the window already had focus, to cancel a pending background.
                 Foreground();
                 if (wasFocused) return;
-                if (Autocapture(PlatformName)) Track(Names.WindowFocus, new JsonObject { ["window_id"] = id });
+                if (Autocapture("windows")) Track(Names.WindowFocus, new JsonObject { ["window_id"] = id });
 
                 // The newly focused window's current screen, if any.
                 var cur = windows[window];
@@ -1339,7 +1339,7 @@ public sealed class ModeClient : IAsyncDisposable
             {
                 if (focused != window) return;
                 focused = null;
-                if (Autocapture(PlatformName)) Track(Names.WindowBlur, new JsonObject { ["window_id"] = id });
+                if (Autocapture("windows")) Track(Names.WindowBlur, new JsonObject { ["window_id"] = id });
                 ScheduleBackground();
             }
         });

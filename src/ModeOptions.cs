@@ -169,7 +169,7 @@ internal static partial class Text
         var safeVersion = new string((appVersion ?? "").Where(Token).ToArray());
         if (safeApp.Length == 0) safeApp = "App";
         if (safeVersion.Length == 0) safeVersion = "0";
-        return "Mozilla/5.0 (" + arch + ") " + safeApp + "/" + safeVersion + " mode-windows/0.1.0";
+        return "Mozilla/5.0 (" + arch + ") " + safeApp + "/" + safeVersion + " " + ModeClient.Library + "/" + ModeClient.Version;
     }
     internal static JsonObject Strings(IEnumerable<KeyValuePair<string, string>> map) { var obj = new JsonObject(); foreach (var item in map) obj[item.Key] = item.Value; return obj; }
     internal static string Utf8Limit(string value, int maxBytes) { return Contract.LimitText(value, maxBytes); }
